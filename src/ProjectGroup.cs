@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using HostServices.ProjectHostServices;
-using bririzoLib;
+using exnLib;
 
 namespace garneVo
 {
