@@ -468,7 +468,7 @@ namespace garneVo
                                FileName.FileIsVector() ? exnLib.DrawingType.Vectorial :
                                FileName.FileIsImage() ? exnLib.DrawingType.Image : exnLib.DrawingType.PDF;
                 string projDrawingTitle = ind == 1 ? DrawingTitle : DrawingTitle + "_" + i;
-                string id = AddDrawing(Guid.Empty, projDrawingTitle, FileName, drngType, SaveInDB, i);
+                string id = AddDrawing(m_Proj.ProjGID, projDrawingTitle, FileName, drngType, SaveInDB, i);
                 ids.Add(id);
             }
             return ids;
@@ -514,21 +514,21 @@ namespace garneVo
                     if (noPages == 1)
                     {
                         drawingsTitles.Add(GetDrawingUniqueName(fileName));
-                        ids.Add(AddDrawing(Guid.Empty, drawingsTitles[drawingsTitles.Count - 1], file, exnLib.DrawingType.PDF, true, 1));
+                        ids.Add(AddDrawing(m_Proj.ProjGID, drawingsTitles[drawingsTitles.Count - 1], file, exnLib.DrawingType.PDF, true, 1));
                         continue;
                     }
 
                     for (int i = 1; i <= noPages; i++) //PDF may has many pages
                     {
                         drawingsTitles.Add(GetDrawingUniqueName(fileName + "_" + i.ToString()));
-                        ids.Add(AddDrawing(Guid.Empty, drawingsTitles[drawingsTitles.Count - 1], file, exnLib.DrawingType.PDF, true, i));
+                        ids.Add(AddDrawing(m_Proj.ProjGID, drawingsTitles[drawingsTitles.Count - 1], file, exnLib.DrawingType.PDF, true, i));
                     }
 
                     continue;
                 }
 
                 drawingsTitles.Add(GetDrawingUniqueName(fileName));
-                ids.Add(AddDrawing(Guid.Empty, drawingsTitles[drawingsTitles.Count - 1], file, file.FileIsVector() ? exnLib.DrawingType.Vectorial : exnLib.DrawingType.Image, saveInDB, 1));
+                ids.Add(AddDrawing(m_Proj.ProjGID, drawingsTitles[drawingsTitles.Count - 1], file, file.FileIsVector() ? exnLib.DrawingType.Vectorial : exnLib.DrawingType.Image, saveInDB, 1));
             }
             return ids;
         }
