@@ -121,9 +121,9 @@ namespace HostServices
         public DataSet LoadData(Guid operationId, DataSet ds, DataItem[] items, string[] keys, object[] prms = null, ObjectUseMode mode = ObjectUseMode.Undefined)
         {
             ds = ds ?? new DataSet();
+            DrawingsLoadParams dlp = prms == null ? null : prms.OfType<DrawingsLoadParams>().FirstOrDefault();
             for (int i = 0; i < items.Length; i++)
             {
-                DrawingsLoadParams dlp = prms == null ? null : prms.OfType<DrawingsLoadParams>().FirstOrDefault();
                 string key = keys != null && keys.Length > 0 ? keys[Math.Min(i, keys.Length - 1)] : dlp.ProjGID.ToString();
                 if (mode == ObjectUseMode.LockForWrite) Lock(operationId, items[i], key);
 
