@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
@@ -77,7 +78,7 @@ namespace exnLib
         public vdLayer CopyLayerToDoc(vdLayer layer, vdDocument from, vdDocument to)
         {
             vdLayer nl = to.AddLayer(layer.Name);
-            nl.XProperties = layer.XProperties.ToDictionary(p => p.Key, p => p.Value);
+            nl.XProperties = new Dictionary<string, string>(layer.XProperties);
             nl.Frozen = layer.Frozen;
             nl.Lock = layer.Lock;
             foreach (vdFigure f in from.ActiveLayOut.Entities.Where(f => f.Layer == layer && !f.Deleted).ToList())
