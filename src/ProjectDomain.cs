@@ -92,11 +92,12 @@ namespace garneVo
         static public void CloseAllProjects()
         {
             // Each close removes the head project, so the loop ends; a vetoed close leaves it in
-            // place and the loop repeats on it.
+            // place and stops the loop, leaving the rest open.
             while (ActiveProjects.Count > 0)
             {
-                new garneVo.CloseProjectAction(ActiveProjects[0].OperationId, null).
-                    PerformAction(new garneVo.CloseProjectActionParameters() { Proj = ActiveProjects[0] });
+                if (!new garneVo.CloseProjectAction(ActiveProjects[0].OperationId, null).
+                    PerformAction(new garneVo.CloseProjectActionParameters() { Proj = ActiveProjects[0] }))
+                    break;
             }
         }
 

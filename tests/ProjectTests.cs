@@ -197,7 +197,10 @@ namespace garneVo.Tests
             using (TestProject t = new TestProject())
             {
                 using (Listener l = new Listener(Guid.NewGuid()) { Answer = false })
+                {
                     Assert.False(t.Close());
+                    Assert.True(System.Threading.Tasks.Task.Run(() => ProjectDomain.CloseAllProjects()).Wait(10000));
+                }
                 Assert.Same(t.Proj, ProjectDomain.GetProject(t.Spec, t.ProjGID));
 
                 Assert.True(t.Close());
