@@ -434,8 +434,9 @@ namespace garneVo
                 //Set DrawingType after loading document
                 if (drngType == exnLib.DrawingType.Undefined)
                 {
-                    // A document holding exactly one image entity counts as an image drawing.
-                    if (doc.ActiveLayOut.Entities.Count == 1 && doc.ActiveLayOut.Entities[0] is vdImage) drngType = exnLib.DrawingType.Image;
+                    // A document holding exactly one image entity counts as an image drawing; a file
+                    // not loaded here (kept out of the database) is vectorial.
+                    if (doc != null && doc.ActiveLayOut.Entities.Count == 1 && doc.ActiveLayOut.Entities[0] is vdImage) drngType = exnLib.DrawingType.Image;
                     else drngType = exnLib.DrawingType.Vectorial;
                 }
                 eqRw["DRNGType"] = drngType;
@@ -768,7 +769,7 @@ namespace garneVo
 
         /// <summary>
         /// Loads from the database when DRNGDoc is set. Otherwise it loads the file at
-        /// DRNGOriginalPath, or at docPath when docGID is empty.
+        /// DRNGOriginalPath, or at docPath when docGID is empty or not found.
         /// </summary>
         public vdDocument LoadDoc(vdDocument doc, Guid docGID, string docPath, int pageNo)
         {
@@ -776,12 +777,12 @@ namespace garneVo
             if (docGID != Guid.Empty)
             {
                 DataTable dt = LoadDoc(docGID, true);
-                if (dt.Rows[0]["DRNGDoc"] != DBNull.Value)
+                if (dt.Rows.Count == 1 && dt.Rows[0]["DRNGDoc"] != DBNull.Value)
                 {
                     loaded = true;
                     doc = m_Drawings.DocFromDataRow(dt.Rows[0], "");
                 }
-                else docPath = dt.Rows[0]["DRNGOriginalPath"].ToString();
+                else if (dt.Rows.Count == 1) docPath = dt.Rows[0]["DRNGOriginalPath"].ToString();
             }
 
             if (!loaded) doc = exnLibExt.LoadDocument(doc, docPath, pageNo, 200);
