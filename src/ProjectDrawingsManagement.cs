@@ -36,7 +36,7 @@ namespace garneVo
         public ProjectDrawingsManagement(IProjectDomainExt proj)
         {
             m_Proj = proj; 
-            m_Drawings = new Drawings(((Service)m_Proj.Services.ProjectsHostServices).Datastore, m_Proj.ProjGID);
+            m_Drawings = new Drawings(m_Proj.Services.ProjectsHostServices.Datastore, m_Proj.ProjGID);
         }
 
         public DataTable LoadDoc(Guid docGID, bool checkForSheet = true)
@@ -220,7 +220,7 @@ namespace garneVo
                 {
                     string fileName = Path.GetFileName(fullPath);
                     DrawingProperties drawingProps = m_Proj.MdtrExec(ProjMdtrActions.LoadDrawingProps,
-                        DrawingGID.ToString(), false) as DrawingProperties;
+                        DrawingGID, false) as DrawingProperties;
                     string path = drawingProps.XRefsPath;
                     while (!String.IsNullOrEmpty(path))
                     {
@@ -825,11 +825,11 @@ namespace garneVo
             DataRow[] drsMsrmnt = null;
 
             DataTable dtM = m_Proj.MdtrExec(ProjMdtrActions.Get2dMsrmntListForAllowedRequests, null, false) as DataTable;
-            if (dtM != null) drsMsrmnt = dtM.Select(string.Format("MSRMNTGID = '{0}'", msrmntGID.ToString()));
+            if (dtM != null) drsMsrmnt = dtM.Select(string.Format("MSRMNTGID = '{0}'", msrmntGID));
             if (drsMsrmnt == null || drsMsrmnt.Length == 0)
             {
                 dtM = m_Proj.MdtrExec(ProjMdtrActions.GetRebarListMain, null, false) as DataTable;
-                if (dtM != null) drsMsrmnt = dtM.Select(string.Format("MSRMNTGID = '{0}'", msrmntGID.ToString()));
+                if (dtM != null) drsMsrmnt = dtM.Select(string.Format("MSRMNTGID = '{0}'", msrmntGID));
             }
 
             return drsMsrmnt != null && drsMsrmnt.Length == 1 && new Guid(drsMsrmnt[0]["MSRMNTOwnerGID"].ToString()) == m_Proj.MSRMNTOwnerGID;
