@@ -721,9 +721,9 @@ namespace garneVo
             {
                 m_Drawings.SetDocMode(fromDoc, true);
 
-                gPoint fromStr = new gPoint(fromDoc.DrawingPropsOfSheet(m_Proj).OriginX, fromDoc.DrawingPropsOfSheet(m_Proj).OriginY, 0);
-                gPoint toStr = new gPoint(toDoc.DrawingPropsOfSheet(m_Proj).OriginX, toDoc.DrawingPropsOfSheet(m_Proj).OriginY, 0);
-                gPoint transl = new gPoint(toStr - fromStr);
+                gPoint fromOrigin = new gPoint(fromDoc.DrawingPropsOfSheet(m_Proj).OriginX, fromDoc.DrawingPropsOfSheet(m_Proj).OriginY, 0);
+                gPoint toOrigin = new gPoint(toDoc.DrawingPropsOfSheet(m_Proj).OriginX, toDoc.DrawingPropsOfSheet(m_Proj).OriginY, 0);
+                gPoint transl = new gPoint(toOrigin - fromOrigin);
 
                 foreach (vdLayer srcLayer in fromDoc.Layers)
                 {
@@ -736,7 +736,7 @@ namespace garneVo
                         m_Proj.MdtrExec(ProjMdtrActions.PasteMsrmntsToDrawing, new PasteMsrmntsPrms() {ActionsList = aList, DocCtrl = toDocCtrl, SourceLayer = srcLayer, NewLayer = toLayer, ClearMsrmntFigures = clearMsrmntFigures });
                         addActions = true;
 
-                        if (fromStr != toStr)
+                        if (fromOrigin != toOrigin)
                             try
                             {
                                 // Calculation is suspended while figures move, and resumed even if
